@@ -3,8 +3,630 @@ using System.Reflection;
 
 public partial class StackMachine
 {
+	/// <summary>
+	/// The base of every holder. A conversion that a holder does not override comes from its
+	/// widened holder, AsUndefined().
+	/// </summary>
+	private abstract class Operand
+	{
+		public abstract Type GetClrType();
+
+		public virtual TypeCode GetTypeCode()
+		{
+			return Type.GetTypeCode(this.GetClrType());
+		}
+
+		public abstract Operand Clone();
+
+		public abstract object ToObject();
+
+		public abstract void SetValue(object value);
+
+		public abstract ConverterBase AsUndefined();
+
+		public virtual bool IsReference()
+		{
+			return false;
+		}
+
+		public virtual bool ToBoolean()
+		{
+			return this.AsUndefined().ToBoolean();
+		}
+
+		public virtual sbyte ToSByte()
+		{
+			return this.AsUndefined().ToSByte();
+		}
+
+		public virtual byte ToByte()
+		{
+			return this.AsUndefined().ToByte();
+		}
+
+		public virtual short ToInt16()
+		{
+			return this.AsUndefined().ToInt16();
+		}
+
+		public virtual ushort ToUInt16()
+		{
+			return this.AsUndefined().ToUInt16();
+		}
+
+		public virtual int ToInt322()
+		{
+			return this.AsUndefined().ToInt322();
+		}
+
+		public virtual uint ToUInt32()
+		{
+			return this.AsUndefined().ToUInt32();
+		}
+
+		public virtual long ToInt642()
+		{
+			return this.AsUndefined().ToInt642();
+		}
+
+		public virtual ulong ToUInt64()
+		{
+			return this.AsUndefined().ToUInt64();
+		}
+
+		public virtual float ToSingle()
+		{
+			return this.AsUndefined().ToSingle();
+		}
+
+		public virtual double ToDouble()
+		{
+			return this.AsUndefined().ToDouble();
+		}
+
+		public virtual IntPtr ToIntPtr()
+		{
+			return this.AsUndefined().ToIntPtr();
+		}
+
+		public virtual UIntPtr ToUIntPtr()
+		{
+			return this.AsUndefined().ToUIntPtr();
+		}
+
+		public virtual object ConvertTo(Type targetType, bool isUnsigned)
+		{
+			return this.AsUndefined().ConvertTo(targetType, isUnsigned);
+		}
+	}
+
+	/// <summary>
+	/// The base of the holders that already have the stack's working width: AsUndefined returns
+	/// the holder itself, and a conversion that the holder does not offer throws.
+	/// </summary>
+	private abstract class ConverterBase : Operand
+	{
+		public override ConverterBase AsUndefined()
+		{
+			return this;
+		}
+
+		public override bool ToBoolean()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public override sbyte ToSByte()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public override byte ToByte()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public override short ToInt16()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public override ushort ToUInt16()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public override int ToInt322()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public override uint ToUInt32()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public override long ToInt642()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public override ulong ToUInt64()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public override float ToSingle()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public override double ToDouble()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public override IntPtr ToIntPtr()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public override object ConvertTo(Type targetType, bool isUnsigned)
+		{
+			throw new InvalidOperationException();
+		}
+	}
+
+	private sealed class IntValue : ConverterBase
+	{
+		private int intValue;
+		public IntValue(int value)
+		{
+			this.intValue = value;
+		}
+
+		public override Type GetClrType()
+		{
+			return typeof(int);
+		}
+
+		public override Operand Clone()
+		{
+			return new IntValue(this.intValue);
+		}
+
+		public override object ToObject()
+		{
+			return this.intValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.intValue = Convert.ToInt32(value);
+		}
+
+		public override bool ToBoolean()
+		{
+			return this.intValue != 0;
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)this.intValue;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)this.intValue;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)this.intValue;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)this.intValue;
+		}
+
+		public override int ToInt322()
+		{
+			return this.intValue;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)this.intValue;
+		}
+
+		public override long ToInt642()
+		{
+			return (long)this.intValue;
+		}
+
+		public override ulong ToUInt64()
+		{
+			return (ulong)this.intValue;
+		}
+
+		public override float ToSingle()
+		{
+			return (float)this.intValue;
+		}
+
+		public override double ToDouble()
+		{
+			return (double)this.intValue;
+		}
+
+		public override IntPtr ToIntPtr()
+		{
+			return (IntPtr)this.intValue;
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			return (UIntPtr)this.intValue;
+		}
+
+		/// <summary>
+		/// An int32 converts exactly to an int64, so Int64Value's checked casts give the same
+		/// results.
+		/// </summary>
+		public override object ConvertTo(Type targetType, bool isUnsigned)
+		{
+			return new Int64Value(this.intValue).ConvertTo(targetType, isUnsigned);
+		}
+	}
+
+	private sealed class Int64Value : ConverterBase
+	{
+		private long int64Value;
+		public Int64Value(long value)
+		{
+			this.int64Value = value;
+		}
+
+		public override Type GetClrType()
+		{
+			return typeof(long);
+		}
+
+		public override Operand Clone()
+		{
+			return new Int64Value(this.int64Value);
+		}
+
+		public override object ToObject()
+		{
+			return this.int64Value;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.int64Value = Convert.ToInt64(value);
+		}
+
+		public override bool ToBoolean()
+		{
+			return this.int64Value != 0;
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)this.int64Value;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)this.int64Value;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)this.int64Value;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)this.int64Value;
+		}
+
+		public override int ToInt322()
+		{
+			return (int)this.int64Value;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)this.int64Value;
+		}
+
+		public override long ToInt642()
+		{
+			return this.int64Value;
+		}
+
+		public override ulong ToUInt64()
+		{
+			return (ulong)this.int64Value;
+		}
+
+		public override float ToSingle()
+		{
+			return (float)this.int64Value;
+		}
+
+		public override double ToDouble()
+		{
+			return (double)this.int64Value;
+		}
+
+		public override IntPtr ToIntPtr()
+		{
+			return (IntPtr)this.int64Value;
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			return (UIntPtr)this.int64Value;
+		}
+
+		/// <summary>
+		/// The checked casts throw OverflowException when the value is outside the target range,
+		/// as in DoubleValue.ConvertTo; with isUnsigned set, a negative value throws on its way to
+		/// sbyte or short.
+		/// </summary>
+		public override object ConvertTo(Type targetType, bool isUnsigned)
+		{
+			if (targetType == typeof(IntPtr))
+			{
+				return new IntPtr(this.int64Value);
+			}
+			if (targetType == typeof(UIntPtr))
+			{
+				ulong value = checked((ulong)this.int64Value);
+				return new UIntPtr(value);
+			}
+			switch (Type.GetTypeCode(targetType))
+			{
+				case TypeCode.SByte:
+					if (!isUnsigned)
+					{
+						return checked((sbyte)this.int64Value);
+					}
+					return checked((sbyte)(ulong)this.int64Value);
+				case TypeCode.Byte:
+					return checked((byte)this.int64Value);
+				case TypeCode.Int16:
+					if (!isUnsigned)
+					{
+						return checked((short)this.int64Value);
+					}
+					return checked((short)(ulong)this.int64Value);
+				case TypeCode.UInt16:
+					return checked((ushort)this.int64Value);
+				case TypeCode.Int32:
+					return checked((int)this.int64Value);
+				case TypeCode.UInt32:
+					return checked((uint)this.int64Value);
+				case TypeCode.Int64:
+					return this.int64Value;
+				case TypeCode.UInt64:
+					return checked((ulong)this.int64Value);
+				case TypeCode.Double:
+					return (double)this.int64Value;
+				default:
+					throw new ArgumentException();
+			}
+		}
+	}
+
+	private sealed class FloatValue : ConverterBase
+	{
+		private float floatValue;
+		public FloatValue(float value)
+		{
+			this.floatValue = value;
+		}
+
+		public override Type GetClrType()
+		{
+			return typeof(float);
+		}
+
+		public override Operand Clone()
+		{
+			return new FloatValue(this.floatValue);
+		}
+
+		public override object ToObject()
+		{
+			return this.floatValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.floatValue = Convert.ToSingle(value);
+		}
+
+		public override bool ToBoolean()
+		{
+			return this.floatValue != 0f;
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)this.floatValue;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)this.floatValue;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)this.floatValue;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)this.floatValue;
+		}
+
+		public override int ToInt322()
+		{
+			return (int)this.floatValue;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)this.floatValue;
+		}
+
+		public override long ToInt642()
+		{
+			return (long)this.floatValue;
+		}
+
+		public override ulong ToUInt64()
+		{
+			return (ulong)this.floatValue;
+		}
+
+		public override float ToSingle()
+		{
+			return this.floatValue;
+		}
+
+		public override double ToDouble()
+		{
+			return (double)this.floatValue;
+		}
+
+		public override IntPtr ToIntPtr()
+		{
+			return (IntPtr)this.floatValue;
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			return (UIntPtr)this.floatValue;
+		}
+
+		/// <summary>
+		/// A float converts exactly to a double, so DoubleValue's checked casts give the same
+		/// results.
+		/// </summary>
+		public override object ConvertTo(Type targetType, bool isUnsigned)
+		{
+			return new DoubleValue(this.floatValue).ConvertTo(targetType, isUnsigned);
+		}
+	}
+
 	private sealed partial class DoubleValue : ConverterBase
 	{
+		private double doubleValue;
+		public DoubleValue(double value)
+		{
+			this.doubleValue = value;
+		}
+
+		public override Type GetClrType()
+		{
+			return typeof(double);
+		}
+
+		public override Operand Clone()
+		{
+			return new DoubleValue(this.doubleValue);
+		}
+
+		public override object ToObject()
+		{
+			return this.doubleValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.doubleValue = Convert.ToDouble(value);
+		}
+
+		public override bool ToBoolean()
+		{
+			return this.doubleValue != 0.0;
+		}
+
+		/// <summary>
+		/// These casts run unchecked, as on the other holders.
+		/// </summary>
+		public override sbyte ToSByte()
+		{
+			return (sbyte)this.doubleValue;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)this.doubleValue;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)this.doubleValue;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)this.doubleValue;
+		}
+
+		public override int ToInt322()
+		{
+			return (int)this.doubleValue;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)this.doubleValue;
+		}
+
+		public override long ToInt642()
+		{
+			return (long)this.doubleValue;
+		}
+
+		public override ulong ToUInt64()
+		{
+			return (ulong)this.doubleValue;
+		}
+
+		public override float ToSingle()
+		{
+			return (float)this.doubleValue;
+		}
+
+		public override double ToDouble()
+		{
+			return this.doubleValue;
+		}
+
+		public override IntPtr ToIntPtr()
+		{
+			return (IntPtr)this.doubleValue;
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			return (UIntPtr)this.doubleValue;
+		}
+
 		/// <summary>
 		/// The pointer kinds are checked before the TypeCode switch because Type.GetTypeCode
 		/// reports Object for IntPtr and UIntPtr.
@@ -67,6 +689,11 @@ public partial class StackMachine
 	private sealed partial class StringConstant : ConverterBase
 	{
 		private string text;
+		public StringConstant(string value)
+		{
+			this.text = value;
+		}
+
 		public override Type GetClrType()
 		{
 			return typeof(string);
@@ -120,6 +747,11 @@ public partial class StackMachine
 	private sealed partial class Int16Value : Operand
 	{
 		private short int16Value;
+		public Int16Value(short value)
+		{
+			this.int16Value = value;
+		}
+
 		public override Type GetClrType()
 		{
 			return typeof(short);
@@ -187,6 +819,11 @@ public partial class StackMachine
 	private sealed partial class UInt16Value : Operand
 	{
 		private ushort uint16Value;
+		public UInt16Value(ushort value)
+		{
+			this.uint16Value = value;
+		}
+
 		public override Type GetClrType()
 		{
 			return typeof(ushort);
@@ -246,6 +883,11 @@ public partial class StackMachine
 	private sealed partial class BoolValue : Operand
 	{
 		private bool boolValue;
+		public BoolValue(bool value)
+		{
+			this.boolValue = value;
+		}
+
 		public override Type GetClrType()
 		{
 			return typeof(bool);
@@ -292,6 +934,11 @@ public partial class StackMachine
 	private sealed partial class CharValue : Operand
 	{
 		private char charValue;
+		public CharValue(char value)
+		{
+			this.charValue = value;
+		}
+
 		public override Type GetClrType()
 		{
 			return typeof(char);
@@ -355,6 +1002,11 @@ public partial class StackMachine
 	private sealed partial class ByteValue : Operand
 	{
 		private byte byteValue;
+		public ByteValue(byte value)
+		{
+			this.byteValue = value;
+		}
+
 		public override Type GetClrType()
 		{
 			return typeof(byte);
@@ -414,6 +1066,11 @@ public partial class StackMachine
 	private sealed partial class SByteValue : Operand
 	{
 		private sbyte sbyteValue;
+		public SByteValue(sbyte value)
+		{
+			this.sbyteValue = value;
+		}
+
 		public override Type GetClrType()
 		{
 			return typeof(sbyte);
@@ -476,6 +1133,11 @@ public partial class StackMachine
 	private sealed partial class UInt32Value : Operand
 	{
 		private uint uint32Value;
+		public UInt32Value(uint value)
+		{
+			this.uint32Value = value;
+		}
+
 		public override Type GetClrType()
 		{
 			return typeof(uint);
@@ -661,6 +1323,12 @@ public partial class StackMachine
 		private object wrappedValue;
 		private Type targetType;
 		private Operand innerConverter;
+		public PointerValue(object value, Type targetType)
+		{
+			this.targetType = targetType;
+			this.SetValue(value);
+		}
+
 		/// <summary>
 		/// Converts a boxed unmanaged pointer to an integer operand whose width matches the process
 		/// bitness, so numeric conversions follow native pointer size. A null value gives address
@@ -812,6 +1480,11 @@ public partial class StackMachine
 	private sealed partial class HandleValue : ConverterBase
 	{
 		private object valueTypeValue;
+		public HandleValue(object value)
+		{
+			this.valueTypeValue = value;
+		}
+
 		public override Type GetClrType()
 		{
 			return typeof(ValueType);
@@ -937,6 +1610,12 @@ public partial class StackMachine
 	{
 		private Operand first;
 		private Operand second;
+		public OperandPair(Operand first, Operand second)
+		{
+			this.first = first;
+			this.second = second;
+		}
+
 		public override Type GetClrType()
 		{
 			return this.first.GetClrType();
@@ -974,9 +1653,33 @@ public partial class StackMachine
 	{
 		private FieldInfo field;
 		private object fieldTarget;
+		/// <summary>
+		/// The target is the object that holds the field, or null for a static field.
+		/// </summary>
+		public FieldConverter(FieldInfo field, object target)
+		{
+			this.field = field;
+			this.fieldTarget = target;
+		}
+
 		public override Type GetClrType()
 		{
 			return this.field.FieldType;
+		}
+
+		public override Operand Clone()
+		{
+			return new FieldConverter(this.field, this.fieldTarget);
+		}
+
+		public override object ToObject()
+		{
+			return this.field.GetValue(this.fieldTarget);
+		}
+
+		public override void SetValue(object value)
+		{
+			this.field.SetValue(this.fieldTarget, value);
 		}
 	}
 }

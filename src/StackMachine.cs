@@ -106,6 +106,29 @@ public partial class StackMachine
 	}
 
 	/// <summary>
+	/// The TypeCode in which the two operands combine, in the order of Compare's chain: Object, then
+	/// Double, Single, Int64 and Int32. Empty when neither operand has one of these.
+	/// </summary>
+	private System.TypeCode CommonTypeCode(Operand left, Operand right)
+	{
+		System.TypeCode leftType = left.GetTypeCode();
+		System.TypeCode rightType = right.GetTypeCode();
+		System.TypeCode[] order =
+		{
+			System.TypeCode.Object, System.TypeCode.Double, System.TypeCode.Single, System.TypeCode.Int64,
+			System.TypeCode.Int32
+		};
+		foreach (System.TypeCode typeCode in order)
+		{
+			if (leftType == typeCode || rightType == typeCode)
+			{
+				return typeCode;
+			}
+		}
+		return System.TypeCode.Empty;
+	}
+
+	/// <summary>
 	/// Returns -1, 0 or 1. The unordered value is returned unchanged when no branch matches, for
 	/// example a Boolean or other type with no numeric or object case.
 	/// </summary>
