@@ -1,7 +1,322 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
 
 public partial class StackMachine
 {
+	private Stack<Operand> stack = new Stack<Operand>();
+	private Operand[] locals;
+
+	/// <summary>
+	/// One local of each given type, held in the holder for that type with the type's default
+	/// value.
+	/// </summary>
+	public StackMachine(params Type[] localTypes)
+	{
+		this.locals = new Operand[localTypes.Length];
+		for (int i = 0; i < localTypes.Length; i++)
+		{
+			object value = null;
+			if (localTypes[i].IsValueType)
+			{
+				value = Activator.CreateInstance(localTypes[i]);
+			}
+			this.locals[i] = StackMachine.CreateOperand(localTypes[i], value);
+		}
+	}
+
+	/// <summary>
+	/// Pushes the value in the holder for its type, widened to the stack's working width: a short
+	/// comes on as an int32, as in CIL.
+	/// </summary>
+	public void Push(object value)
+	{
+		Type type = null;
+		if (value != null)
+		{
+			type = value.GetType();
+		}
+		this.stack.Push(StackMachine.CreateOperand(type, value).AsUndefined());
+	}
+
+	public object Pop()
+	{
+		return this.stack.Pop().ToObject();
+	}
+
+	public bool Execute(OpCode opCode)
+	{
+		return this.Execute(opCode, null);
+	}
+
+	/// <summary>
+	/// Runs one instruction on the stack. The operand is a local's index for ldloc, stloc and
+	/// ldloca, and a FieldInfo for ldflda and ldsflda. Returns true only for a branch whose
+	/// condition holds; an opcode that the stack does not run throws InvalidOperationException.
+	/// </summary>
+	public bool Execute(OpCode opCode, object operand)
+	{
+		Operand right;
+		switch (opCode.Name)
+		{
+			case "and":
+				right = this.stack.Pop();
+				this.stack.Push(this.And(this.stack.Pop(), right));
+				return false;
+			case "or":
+				right = this.stack.Pop();
+				this.stack.Push(this.Or(this.stack.Pop(), right));
+				return false;
+			case "xor":
+				right = this.stack.Pop();
+				this.stack.Push(this.Xor(this.stack.Pop(), right));
+				return false;
+			case "not":
+				this.stack.Push(this.Not(this.stack.Pop()));
+				return false;
+			case "neg":
+				this.stack.Push(this.Negate(this.stack.Pop()));
+				return false;
+			case "shl":
+				right = this.stack.Pop();
+				this.stack.Push(this.ShiftLeft(this.stack.Pop(), right));
+				return false;
+			case "shr":
+			case "shr.un":
+				right = this.stack.Pop();
+				this.stack.Push(this.ShiftRight(this.stack.Pop(), right, opCode.Name == "shr.un"));
+				return false;
+			// The unordered value makes the .un forms true and the others false, as CIL has it for
+			// unordered operands.
+			case "ceq":
+				return this.PushComparison(0, false, 1);
+			case "cgt":
+				return this.PushComparison(1, false, 0);
+			case "cgt.un":
+				return this.PushComparison(1, true, 1);
+			case "clt":
+				return this.PushComparison(-1, false, 0);
+			case "clt.un":
+				return this.PushComparison(-1, true, -1);
+			case "conv.i1":
+				this.Push(this.stack.Pop().ToSByte());
+				return false;
+			case "conv.i2":
+				this.Push(this.stack.Pop().ToInt16());
+				return false;
+			case "conv.i4":
+				this.Push(this.stack.Pop().ToInt322());
+				return false;
+			case "conv.i8":
+				this.Push(this.stack.Pop().ToInt642());
+				return false;
+			case "conv.u1":
+				this.Push(this.stack.Pop().ToByte());
+				return false;
+			case "conv.u2":
+				this.Push(this.stack.Pop().ToUInt16());
+				return false;
+			case "conv.u4":
+				this.Push(this.stack.Pop().ToUInt32());
+				return false;
+			case "conv.u8":
+				this.Push(this.stack.Pop().ToUInt64());
+				return false;
+			case "conv.r4":
+				this.Push(this.stack.Pop().ToSingle());
+				return false;
+			case "conv.r8":
+				this.Push(this.stack.Pop().ToDouble());
+				return false;
+			case "conv.i":
+				this.Push(this.stack.Pop().ToIntPtr());
+				return false;
+			case "conv.u":
+				this.Push(this.stack.Pop().ToUIntPtr());
+				return false;
+			case "conv.ovf.i1":
+			case "conv.ovf.i1.un":
+				return this.PushConverted(typeof(sbyte), opCode);
+			case "conv.ovf.i2":
+			case "conv.ovf.i2.un":
+				return this.PushConverted(typeof(short), opCode);
+			case "conv.ovf.i4":
+			case "conv.ovf.i4.un":
+				return this.PushConverted(typeof(int), opCode);
+			case "conv.ovf.i8":
+			case "conv.ovf.i8.un":
+				return this.PushConverted(typeof(long), opCode);
+			case "conv.ovf.u1":
+			case "conv.ovf.u1.un":
+				return this.PushConverted(typeof(byte), opCode);
+			case "conv.ovf.u2":
+			case "conv.ovf.u2.un":
+				return this.PushConverted(typeof(ushort), opCode);
+			case "conv.ovf.u4":
+			case "conv.ovf.u4.un":
+				return this.PushConverted(typeof(uint), opCode);
+			case "conv.ovf.u8":
+			case "conv.ovf.u8.un":
+				return this.PushConverted(typeof(ulong), opCode);
+			case "conv.ovf.i":
+			case "conv.ovf.i.un":
+				return this.PushConverted(typeof(IntPtr), opCode);
+			case "conv.ovf.u":
+			case "conv.ovf.u.un":
+				return this.PushConverted(typeof(UIntPtr), opCode);
+			case "dup":
+				this.stack.Push(this.stack.Peek().Clone());
+				return false;
+			case "brtrue":
+				return this.stack.Pop().ToBoolean();
+			case "brfalse":
+				return !this.stack.Pop().ToBoolean();
+			case "ldloc":
+				this.stack.Push(this.locals[Convert.ToInt32(operand)].Clone().AsUndefined());
+				return false;
+			case "stloc":
+				right = this.stack.Pop();
+				// An address becomes the local itself; a value is written with the local's own
+				// conversion rules.
+				if (right.IsReference())
+				{
+					this.locals[Convert.ToInt32(operand)] = right;
+				}
+				else
+				{
+					this.locals[Convert.ToInt32(operand)].SetValue(right.ToObject());
+				}
+				return false;
+			case "ldloca":
+				this.stack.Push(new ConverterWrapper(this.locals[Convert.ToInt32(operand)]));
+				return false;
+			case "ldflda":
+				this.stack.Push(new FieldConverter((FieldInfo)operand, this.stack.Pop().ToObject()));
+				return false;
+			case "ldsflda":
+				this.stack.Push(new FieldConverter((FieldInfo)operand, null));
+				return false;
+		}
+		if (opCode.Name.StartsWith("ldind."))
+		{
+			Operand address = this.stack.Pop();
+			this.stack.Push(StackMachine.CreateOperand(address.GetClrType(), address.ToObject()).AsUndefined());
+			return false;
+		}
+		if (opCode.Name.StartsWith("stind."))
+		{
+			Operand value = this.stack.Pop();
+			this.stack.Pop().SetValue(value.ToObject());
+			return false;
+		}
+		throw new InvalidOperationException();
+	}
+
+	/// <summary>
+	/// Pops two operands and pushes int32 1 when Compare gives the expected result, else 0.
+	/// </summary>
+	private bool PushComparison(int expected, bool isUnsigned, int unordered)
+	{
+		Operand right = this.stack.Pop();
+		Operand left = this.stack.Pop();
+		int result = 0;
+		if (this.Compare(left, right, isUnsigned, unordered) == expected)
+		{
+			result = 1;
+		}
+		this.stack.Push(new IntValue(result));
+		return false;
+	}
+
+	/// <summary>
+	/// The checked conversion of conv.ovf; its .un forms read the value as unsigned.
+	/// </summary>
+	private bool PushConverted(Type targetType, OpCode opCode)
+	{
+		this.Push(this.stack.Pop().ConvertTo(targetType, opCode.Name.EndsWith(".un")));
+		return false;
+	}
+
+	/// <summary>
+	/// The holder for a type, with the value set by the holder's own SetValue. A null type, that
+	/// of a null value, and any reference type without a holder of its own give an ExceptionValue,
+	/// the holder of a plain object reference.
+	/// </summary>
+	private static Operand CreateOperand(Type type, object value)
+	{
+		Operand operand;
+		if (type == null)
+		{
+			operand = new ExceptionValue(null);
+		}
+		else if (type.IsPointer)
+		{
+			return new PointerValue(value, type);
+		}
+		else if (type.IsArray)
+		{
+			operand = new ArrayValue(null);
+		}
+		else
+		{
+			switch (Type.GetTypeCode(type))
+			{
+				case System.TypeCode.Boolean:
+					operand = new BoolValue(false);
+					break;
+				case System.TypeCode.Char:
+					operand = new CharValue('\0');
+					break;
+				case System.TypeCode.SByte:
+					operand = new SByteValue(0);
+					break;
+				case System.TypeCode.Byte:
+					operand = new ByteValue(0);
+					break;
+				case System.TypeCode.Int16:
+					operand = new Int16Value(0);
+					break;
+				case System.TypeCode.UInt16:
+					operand = new UInt16Value(0);
+					break;
+				case System.TypeCode.Int32:
+					operand = new IntValue(0);
+					break;
+				case System.TypeCode.UInt32:
+					operand = new UInt32Value(0);
+					break;
+				case System.TypeCode.Int64:
+					operand = new Int64Value(0);
+					break;
+				case System.TypeCode.UInt64:
+					operand = new UInt64Value(0);
+					break;
+				case System.TypeCode.Single:
+					operand = new FloatValue(0f);
+					break;
+				case System.TypeCode.Double:
+					operand = new DoubleValue(0.0);
+					break;
+				case System.TypeCode.String:
+					operand = new StringConstant(null);
+					break;
+				default:
+					if (type.IsValueType)
+					{
+						operand = new HandleValue(null);
+					}
+					else
+					{
+						operand = new ExceptionValue(null);
+					}
+					break;
+			}
+		}
+		operand.SetValue(value);
+		return operand;
+	}
+
 	private Operand Xor(Operand left, Operand right)
 	{
 		System.TypeCode typeCode = CommonTypeCode(left, right);
