@@ -176,18 +176,20 @@ public partial class StackMachine
 				this.stack.Push(this.locals[Convert.ToInt32(operand)].Clone().AsUndefined());
 				return false;
 			case "stloc":
-				right = this.stack.Pop();
+			{
+				Operand value = this.stack.Pop();
 				// An address becomes the local itself; a value is written with the local's own
 				// conversion rules.
-				if (right.IsReference())
+				if (value.IsReference())
 				{
-					this.locals[Convert.ToInt32(operand)] = right;
+					this.locals[Convert.ToInt32(operand)] = value;
 				}
 				else
 				{
-					this.locals[Convert.ToInt32(operand)].SetValue(right.ToObject());
+					this.locals[Convert.ToInt32(operand)].SetValue(value.ToObject());
 				}
 				return false;
+			}
 			case "ldloca":
 				this.stack.Push(new ConverterWrapper(this.locals[Convert.ToInt32(operand)]));
 				return false;
