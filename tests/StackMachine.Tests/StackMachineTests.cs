@@ -95,6 +95,7 @@ public class StackMachineTests
 		Assert.Throws<OverflowException>(() => Run(OpCodes.Conv_Ovf_I1, 300.0));
 		Assert.Equal(-1, Run(OpCodes.Conv_Ovf_I2, -1.0));
 		Assert.Throws<OverflowException>(() => Run(OpCodes.Conv_Ovf_I2_Un, -1.0));
+		Assert.Throws<OverflowException>(() => Run(OpCodes.Conv_Ovf_I2_Un, -1));
 		Assert.Throws<OverflowException>(() => Run(OpCodes.Conv_Ovf_U4, -1));
 		Assert.Equal(5L, Run(OpCodes.Conv_Ovf_U8_Un, 5));
 		Assert.Equal(long.MaxValue, Run(OpCodes.Conv_Ovf_I8, long.MaxValue));
