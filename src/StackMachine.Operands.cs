@@ -247,7 +247,7 @@ public partial class StackMachine
 
 		public override long ToInt642()
 		{
-			return (long)this.intValue;
+			return this.intValue;
 		}
 
 		public override ulong ToUInt64()
@@ -257,17 +257,17 @@ public partial class StackMachine
 
 		public override float ToSingle()
 		{
-			return (float)this.intValue;
+			return this.intValue;
 		}
 
 		public override double ToDouble()
 		{
-			return (double)this.intValue;
+			return this.intValue;
 		}
 
 		public override IntPtr ToIntPtr()
 		{
-			return (IntPtr)this.intValue;
+			return this.intValue;
 		}
 
 		public override UIntPtr ToUIntPtr()
@@ -360,12 +360,12 @@ public partial class StackMachine
 
 		public override float ToSingle()
 		{
-			return (float)this.int64Value;
+			return this.int64Value;
 		}
 
 		public override double ToDouble()
 		{
-			return (double)this.int64Value;
+			return this.int64Value;
 		}
 
 		public override IntPtr ToIntPtr()
@@ -508,7 +508,7 @@ public partial class StackMachine
 
 		public override double ToDouble()
 		{
-			return (double)this.floatValue;
+			return this.floatValue;
 		}
 
 		public override IntPtr ToIntPtr()
@@ -807,7 +807,7 @@ public partial class StackMachine
 
 		public override int ToInt322()
 		{
-			return (int)this.int16Value;
+			return this.int16Value;
 		}
 
 		public override uint ToUInt32()
@@ -871,12 +871,12 @@ public partial class StackMachine
 
 		public override int ToInt322()
 		{
-			return (int)this.uint16Value;
+			return this.uint16Value;
 		}
 
 		public override uint ToUInt32()
 		{
-			return (uint)this.uint16Value;
+			return this.uint16Value;
 		}
 	}
 
@@ -1044,22 +1044,22 @@ public partial class StackMachine
 
 		public override short ToInt16()
 		{
-			return (short)this.byteValue;
+			return this.byteValue;
 		}
 
 		public override ushort ToUInt16()
 		{
-			return (ushort)this.byteValue;
+			return this.byteValue;
 		}
 
 		public override int ToInt322()
 		{
-			return (int)this.byteValue;
+			return this.byteValue;
 		}
 
 		public override uint ToUInt32()
 		{
-			return (uint)this.byteValue;
+			return this.byteValue;
 		}
 	}
 
@@ -1108,7 +1108,7 @@ public partial class StackMachine
 
 		public override short ToInt16()
 		{
-			return (short)this.sbyteValue;
+			return this.sbyteValue;
 		}
 
 		public override ushort ToUInt16()
@@ -1121,7 +1121,7 @@ public partial class StackMachine
 		/// </summary>
 		public override int ToInt322()
 		{
-			return (int)this.sbyteValue;
+			return this.sbyteValue;
 		}
 
 		public override uint ToUInt32()
