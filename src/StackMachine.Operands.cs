@@ -720,16 +720,14 @@ public partial class StackMachine
 		/// </summary>
 		public override void SetValue(object value)
 		{
-			string s;
 			if (value == null)
 			{
-				s = null;
+				this.text = null;
 			}
 			else
 			{
-				s = Convert.ToString(value);
+				this.text = Convert.ToString(value);
 			}
-			this.text = s;
 		}
 
 		public override bool ToBoolean()
@@ -918,16 +916,11 @@ public partial class StackMachine
 		/// </summary>
 		public override int ToInt322()
 		{
-			int result;
 			if (!this.boolValue)
 			{
-				result = 0;
+				return 0;
 			}
-			else
-			{
-				result = 1;
-			}
-			return result;
+			return 1;
 		}
 	}
 
@@ -1370,16 +1363,11 @@ public partial class StackMachine
 		/// </summary>
 		public override TypeCode GetTypeCode()
 		{
-			TypeCode result;
 			if (IntPtr.Size != 4)
 			{
-				result = TypeCode.UInt64;
+				return TypeCode.UInt64;
 			}
-			else
-			{
-				result = TypeCode.UInt32;
-			}
-			return result;
+			return TypeCode.UInt32;
 		}
 
 		/// <summary>

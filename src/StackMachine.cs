@@ -321,8 +321,7 @@ public partial class StackMachine
 
 	private Operand Xor(Operand left, Operand right)
 	{
-		System.TypeCode typeCode = CommonTypeCode(left, right);
-		switch (typeCode)
+		switch (CommonTypeCode(left, right))
 		{
 			case System.TypeCode.Int32:
 			{
@@ -358,8 +357,7 @@ public partial class StackMachine
 
 	private Operand Or(Operand left, Operand right)
 	{
-		System.TypeCode typeCode = CommonTypeCode(left, right);
-		switch (typeCode)
+		switch (CommonTypeCode(left, right))
 		{
 			case System.TypeCode.Int32:
 			{
@@ -391,8 +389,7 @@ public partial class StackMachine
 
 	private Operand And(Operand left, Operand right)
 	{
-		System.TypeCode typeCode = CommonTypeCode(left, right);
-		switch (typeCode)
+		switch (CommonTypeCode(left, right))
 		{
 			case System.TypeCode.Int32:
 			{
@@ -537,8 +534,7 @@ public partial class StackMachine
 	/// </summary>
 	private Operand Not(Operand value)
 	{
-		System.TypeCode typeCode = value.GetTypeCode();
-		switch (typeCode)
+		switch (value.GetTypeCode())
 		{
 			case System.TypeCode.Int32:
 			{
@@ -556,8 +552,7 @@ public partial class StackMachine
 
 	private Operand Negate(Operand value)
 	{
-		System.TypeCode typeCode = value.GetTypeCode();
-		switch (typeCode)
+		switch (value.GetTypeCode())
 		{
 			case System.TypeCode.Int32:
 			{
@@ -587,8 +582,7 @@ public partial class StackMachine
 
 	private Operand ShiftRight(Operand value, Operand shift, bool isUnsigned)
 	{
-		System.TypeCode typeCode = value.GetTypeCode();
-		switch (typeCode)
+		switch (value.GetTypeCode())
 		{
 			case System.TypeCode.Int32:
 				// Unsigned shift fills with zeros: 0x80000000 >> 4 gives 0x08000000, whereas the
@@ -632,8 +626,7 @@ public partial class StackMachine
 
 	private Operand ShiftLeft(Operand value, Operand shift)
 	{
-		System.TypeCode typeCode = value.GetTypeCode();
-		switch (typeCode)
+		switch (value.GetTypeCode())
 		{
 			case System.TypeCode.Int32:
 			{
